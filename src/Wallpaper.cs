@@ -96,10 +96,9 @@ namespace MIRIVO.Bg.CommonHelper.Wallpaper
         {
             string localPath = ApplicationData.Current.LocalFolder.Path;
             using (var image = new Bitmap(wallpaperSettings.ImageFilePath))
-            using (Bitmap second = reflectionOption == ReflectionOptions.TwoDisplaysDifContent
-                ? image.Clone(new Rectangle(0, image.Height / 2, image.Width, image.Height / 2), image.PixelFormat)
-                : new Bitmap(image))
             {
+                int top = reflectionOption == ReflectionOptions.TwoDisplaysDifContent ? image.Height / 2 : 0;
+                Bitmap second = image.Clone(new Rectangle(0, top, image.Width, image.Height - top), image.PixelFormat);
                 if (reflectionOption == ReflectionOptions.SecondDisplayMirror)
                 {
                     second.RotateFlip(RotateFlipType.Rotate180FlipX);
@@ -108,6 +107,7 @@ namespace MIRIVO.Bg.CommonHelper.Wallpaper
                 {
                     secondBmp.Save(localPath + "\\ReflectionSecond.jpg", ImageFormat.Jpeg);
                 }
+                second.Dispose();
             }
         }
     }
