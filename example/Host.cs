@@ -3,6 +3,7 @@ using MIRIVO.Bg.CommonHelper;
 using MIRIVO.Bg.CommonLib;
 using System;
 using System.Security.Cryptography;
+using System.Threading;
 using Windows.ApplicationModel.AppService;
 
 namespace MIRIVO.Example
@@ -29,7 +30,13 @@ namespace MIRIVO.Example
         // Sends the command encrypted and gives back the decrypted answer as "<key> <value>", or null.
         public string Send(string key, string value)
         {
-            var response = Connection.SendMessageAsync(CryptographyHelper.EncryptCommand(key, value, PublicKey)).GetResults();
+            var operation = Connection.SendMessageAsync(CryptographyHelper.EncryptCommand(key, value, PublicKey));
+            using (var done = new ManualResetEventSlim())
+            {
+                operation.Completed = delegate { done.Set(); };
+                done.Wait();
+            }
+            var response = operation.GetResults();
             if (response.Message == null)
             {
                 return null;

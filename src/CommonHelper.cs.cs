@@ -133,12 +133,13 @@ namespace MIRIVO.Bg.CommonHelper
                 string localPath = ApplicationData.Current.LocalFolder.Path;
                 WallpaperSettings wallpaperSetting = JsonConvert.DeserializeObject<WallpaperSettings>(value);
                 string solidColor = wallpaperSetting.WallpaperSolidColor;
-                Bitmap bmp = new Bitmap(1920, 1080);
-                Graphics g = Graphics.FromImage(bmp);
-                Brush b = new SolidBrush(ConvertColorFromHexString(solidColor));
-                g.FillRectangle(b, 0, 0, 1920, 1080);
-                bmp.Save($"{localPath}\\SolidColor{wallpaperSetting.WallpaperId}.jpg", ImageFormat.Jpeg);
-                bmp.Dispose();
+                using (Bitmap bmp = new Bitmap(1920, 1080))
+                using (Graphics g = Graphics.FromImage(bmp))
+                using (Brush b = new SolidBrush(ConvertColorFromHexString(solidColor)))
+                {
+                    g.FillRectangle(b, 0, 0, 1920, 1080);
+                    bmp.Save($"{localPath}\\SolidColor{wallpaperSetting.WallpaperId}.jpg", ImageFormat.Jpeg);
+                }
                 WallpaperHelper.SetWallpaper(new WallpaperSettings
                 {
                     ImageFilePath = $"{localPath}\\SolidColor{wallpaperSetting.WallpaperId}.jpg",
