@@ -386,9 +386,9 @@ namespace MIRIVO.Bg.CommonHelper
     public class NotebookShapeObserver
     {
         public static EventHandler<NotebookShape> ShapeChangedEventHandler;
-        public static void Publish(NotebookShape _transformType)
+        public static void Publish(NotebookShape shape)
         {
-            ShapeChangedEventHandler?.Invoke(null, _transformType);
+            ShapeChangedEventHandler?.Invoke(null, shape);
         }
         public static async Task<NotebookShape> GetShapeAsync()
         {
