@@ -221,12 +221,11 @@ namespace MIRIVO.Bg.CommonHelper
                 int cropY = Convert.ToInt32(image.Height * wallpaperSetting.WallpaperCrossRatio.y1Ratio);
 
                 image.Dispose();
-                int cropX2 = cropX;
                 int cropY2 = cropY + ((height * 2) / 3);
                 BitmapImage bitmapImage = new BitmapImage(new Uri(wallpaperSetting.ImageFilePath));
                 Bitmap wallpaperImage = WallpaperHelper.GetBitmap(bitmapImage);
                 Bitmap mainWallpaperBmp = wallpaperImage.Clone(new Rectangle(cropX, cropY, width, (height*2)/3), wallpaperImage.PixelFormat);
-                Bitmap secondWallpaperBmp = wallpaperImage.Clone(new Rectangle(cropX2, cropY2, width, height/3), wallpaperImage.PixelFormat);
+                Bitmap secondWallpaperBmp = wallpaperImage.Clone(new Rectangle(cropX, cropY2, width, height/3), wallpaperImage.PixelFormat);
                 string localPath = ApplicationData.Current.LocalFolder.Path;
                 mainWallpaperBmp.Save(localPath + "\\CrossWallpaperMain.jpg", ImageFormat.Jpeg);
                 secondWallpaperBmp.Save(localPath + "\\CrossWallpaperSecond.jpg", ImageFormat.Jpeg);
